@@ -1,5 +1,6 @@
 // The hosts' part, and no more: Windows Installer's, the Vault client's and Vault Explorer's.
 using System;
+using Autodesk.Connectivity.WebServices;
 using Setup.CustomActions;
 using WixToolset.Dtf.WindowsInstaller;
 
@@ -13,8 +14,13 @@ namespace Example
             {
                 case "migrate" when args.Length == 3:
                     return Migrate(args[1], args[2]);
+                case "load" when args.Length == 1:
+                    // The Vault client's part: it creates the extension and tells it that it is loaded.
+                    IWebServiceExtension extension = new VaultExtensionProxy();
+                    extension.OnLoad();
+                    return 0;
                 default:
-                    Console.Error.WriteLine("Usage: Example.exe migrate <old scripts folder> <Client Customizations folder>");
+                    Console.Error.WriteLine("Usage: Example.exe migrate <old scripts folder> <Client Customizations folder> | load");
                     return 2;
             }
         }
