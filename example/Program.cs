@@ -1,7 +1,11 @@
 // The hosts' part, and no more: Windows Installer's, the Vault client's and Vault Explorer's.
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using Autodesk.Connectivity.WebServices;
 using Setup.CustomActions;
+using weltaZo.VaultServices;
 using WixToolset.Dtf.WindowsInstaller;
 
 namespace Example
@@ -19,8 +23,10 @@ namespace Example
                     IWebServiceExtension extension = new VaultExtensionProxy();
                     extension.OnLoad();
                     return 0;
+                case "resolve":
+                    return Resolve(args.Skip(1).ToArray());
                 default:
-                    Console.Error.WriteLine("Usage: Example.exe migrate <old scripts folder> <Client Customizations folder> | load");
+                    Console.Error.WriteLine("Usage: Example.exe migrate <old scripts folder> <Client Customizations folder> | load | resolve <assembly name>...");
                     return 2;
             }
         }
@@ -43,6 +49,40 @@ namespace Example
             }
 
             return result == ActionResult.Success ? 0 : 1;
+        }
+
+        /// <summary>
+        /// An extension's part outside Vault Client: finds the install and loads the named
+        /// assemblies from there.
+        /// </summary>
+        private static int Resolve(string[] assemblyNames)
+        {
+            var resolver = new VaultClientResolver();
+            Console.WriteLine("Version: " + resolver.Version);
+            Console.WriteLine("IsCompatibleWithCurrentDotNetRuntime: " + resolver.IsCompatibleWithCurrentDotNetRuntime());
+            try
+            {
+                Console.WriteLine("InstallDirectory: " + resolver.InstallDirectory);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+                return 1;
+            }
+
+            resolver.RedirectSdkAssemblyLoadsToInstallDirectory();
+            foreach (var assemblyName in assemblyNames)
+            {
+                resolver.RedirectAssemblyLoadToInstallDirectory(assemblyName + ".dll");
+            }
+            resolver.EnsureNativeAssembliesSearchedInInstallDirectory();
+
+            foreach (var assemblyName in assemblyNames)
+            {
+                Console.WriteLine(assemblyName + " loaded from " + Assembly.Load(assemblyName).Location);
+            }
+            Console.WriteLine("PATH starts with " + Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator)[0]);
+            return 0;
         }
     }
 }
