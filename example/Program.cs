@@ -3,7 +3,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Autodesk.Connectivity.WebServices;
+using Connectivity.Explorer.Framework;
+using powerEvents.Cmdlets.Vault.Explorer;
+using powerEvents.VaultExplorer;
 using Setup.CustomActions;
 using weltaZo.VaultServices;
 using WixToolset.Dtf.WindowsInstaller;
@@ -12,6 +16,22 @@ namespace Example
 {
     public static class Program
     {
+        /// <summary>
+        /// An entity as Vault Explorer lists it.
+        /// </summary>
+        private class ExplorerObject : IExplorerObject, ICommandExtensionSelectionIdProvider
+        {
+            public long SelectionId { get; set; }
+
+            public override string ToString() => "Entity " + SelectionId;
+        }
+
+        private class ExplorerObjectWithoutSelectionId : IExplorerObject
+        {
+            public override string ToString() => "Entity without selection id";
+        }
+
+        [STAThread]
         public static int Main(string[] args)
         {
             switch (args.Length > 0 ? args[0] : null)
@@ -25,8 +45,11 @@ namespace Example
                     return 0;
                 case "resolve":
                     return Resolve(args.Skip(1).ToArray());
+                case "tab" when args.Length > 1:
+                    ShowTab(args.Skip(1).Select(long.Parse).ToArray());
+                    return 0;
                 default:
-                    Console.Error.WriteLine("Usage: Example.exe migrate <old scripts folder> <Client Customizations folder> | load | resolve <assembly name>...");
+                    Console.Error.WriteLine("Usage: Example.exe migrate <old scripts folder> <Client Customizations folder> | load | resolve <assembly name>... | tab <id>...");
                     return 2;
             }
         }
@@ -83,6 +106,44 @@ namespace Example
             }
             Console.WriteLine("PATH starts with " + Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator)[0]);
             return 0;
+        }
+
+        /// <summary>
+        /// Vault Explorer's part: a list of entities and, beside it, the tab, which shows the
+        /// selected entity. The given ids are selected in turn, then the window stays open.
+        /// </summary>
+        private static void ShowTab(long[] ids)
+        {
+            var list = new ListBox { Dock = DockStyle.Left, Width = 200 };
+            list.Items.AddRange(ids.Select(id => (object) new ExplorerObject { SelectionId = id }).ToArray());
+            list.Items.Add(new ExplorerObjectWithoutSelectionId());
+            var label = new Label { Dock = DockStyle.Fill };
+            var tabControl = new UserControl { Dock = DockStyle.Fill };
+            tabControl.Controls.Add(label);
+            var panel = new Panel { Dock = DockStyle.Fill };
+            panel.Controls.Add(tabControl);
+            var form = new Form { Text = "Vault Explorer", Width = 500, Height = 300 };
+            form.Controls.Add(panel);
+            form.Controls.Add(list);
+
+            var vaultTab = new VaultTab();
+            var dispatcher = new VaultExplorerTab(vaultTab);
+            // The tab's content
+            vaultTab.SelectedEntityOrTabChanged += (sender, e) =>
+            {
+                label.Text = "Selected entity: " + VaultTab.CurrentlySelectedVaultEntity?.Id;
+                Console.WriteLine("Tab " + vaultTab.TabId + " refreshed: " + label.Text);
+            };
+            list.SelectedIndexChanged += (sender, e) => dispatcher.SendSelectionChanged("tabEntity", tabControl, (IExplorerObject) list.SelectedItem);
+            form.Shown += (sender, e) =>
+            {
+                for (var index = 0; index < ids.Length; index++)
+                {
+                    list.SelectedIndex = index;
+                }
+            };
+
+            Application.Run(form);
         }
     }
 }
