@@ -64,11 +64,14 @@ namespace Tests
         }
 
         [Fact]
-        public void FailsWithoutAModulesFolder()
+        public void MovesEventsWithoutAModulesFolder()
         {
             Write(Path.Combine(_oldDir, "Events", "Own.ps1"), "own");
 
-            Assert.Equal(ActionResult.Failure, CustomAction.MigrateScriptsAndModules(_session));
+            Assert.Equal(ActionResult.Success, CustomAction.MigrateScriptsAndModules(_session));
+
+            Assert.Equal("own", File.ReadAllText(Path.Combine(_targetDir, "Own.ps1")));
+            Assert.False(Directory.Exists(_oldDir));
         }
     }
 }

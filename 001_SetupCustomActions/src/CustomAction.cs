@@ -47,14 +47,18 @@ namespace Setup.CustomActions
         }
 
         /// <summary>
-        /// Throws DirectoryNotFoundException when sourcePath is missing, for example with no
-        /// 'Modules' folder, and the catch in MigrateScriptsAndModules turns that into a failed
-        /// install.
+        /// A missing sourcePath, for example with no 'Modules' folder, has nothing to move; the
+        /// target directory is still created.
         /// </summary>
         private static void MoveFilesRecursively(string sourcePath, string targetPath)
         {
             // Create target directory
             Directory.CreateDirectory(targetPath);
+
+            if (!Directory.Exists(sourcePath))
+            {
+                return;
+            }
 
             // Create all sub-directories of source directory in target directory
             foreach (var directory in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
