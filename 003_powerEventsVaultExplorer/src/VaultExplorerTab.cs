@@ -30,7 +30,7 @@ namespace powerEvents.VaultExplorer
             var previousExplorerObject = VaultTab.CurrentlySelectedVaultEntity;
 
             // Allow static access from other commands
-            VaultTab.CurrentlySelectedVaultEntity = selectedObject is ICommandExtensionSelectionIdProvider ? new SelectedExplorerObject((ICommandExtensionSelectionIdProvider)selectedObject, selectedObject) : null;
+            VaultTab.CurrentlySelectedVaultEntity = selectedObject is ICommandExtensionSelectionIdProvider selectionIdProvider ? new SelectedExplorerObject(selectionIdProvider, selectedObject) : null;
 
             var currentSelectedObject = VaultTab.CurrentlySelectedVaultEntity;
 
